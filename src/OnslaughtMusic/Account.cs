@@ -148,8 +148,7 @@ public class Account
         using HttpListener listener = new();
         listener.Prefixes.Add($"http://localhost:{port}/");
         listener.Start();
-        // UseShellExecute is required to open a URL in the default browser.
-        Process.Start(new ProcessStartInfo($"{Site}{Base}/signin?app_port={port}&app_state={state}") { UseShellExecute = true });
+        NativeMethods.OpenUrl($"{Site}{Base}/signin?app_port={port}&app_state={state}");
         Task<HttpListenerContext> getContext = listener.GetContextAsync();
         // Only the first request to the loopback listener is handled; waiting ends after ten
         // minutes.

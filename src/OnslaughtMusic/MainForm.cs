@@ -20,6 +20,10 @@ public class MainForm : Form
 
     private static readonly Color Background = Color.FromArgb(10, 10, 14);
     private static readonly HttpClient Http = CreateHttp();
+    // ONSLAUGHT_MUSIC_LRCLIB points lyrics lookups at another LRCLIB server.
+    private static readonly string Lrclib =
+        Environment.GetEnvironmentVariable("ONSLAUGHT_MUSIC_LRCLIB") is { Length: > 0 } lrclib
+            ? lrclib.TrimEnd('/') : "https://lrclib.net";
 
     private readonly WebView2 web;
     private readonly string dataDir;
@@ -304,7 +308,7 @@ public class MainForm : Form
             }
 
             case "account":
-                account.Refresh();
+                await account.Refresh();
                 return account.User;
 
             case "signIn":
@@ -427,8 +431,7 @@ public class MainForm : Form
             {
                 using var dialog = new FolderBrowserDialog
                 {
-                    Description = "Choose a folder with your music",
-                    UseDescriptionForTitle = true
+                    Description = "Choose a folder with your music"
                 };
                 if (dialog.ShowDialog(this) != DialogResult.OK) return null;
                 library.AddFolder(dialog.SelectedPath);
@@ -494,7 +497,7 @@ public class MainForm : Form
     {
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
             uri.Scheme == Uri.UriSchemeHttps)
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            NativeMethods.OpenUrl(uri.AbsoluteUri);
     }
 
     private void StartScan()
@@ -538,7 +541,8 @@ public class MainForm : Form
             var work = Screen.FromControl(this).WorkingArea;
             // The 440x168 size is scaled to the monitor's DPI and set 24 px in from the
             // bottom-right of the working area.
-            var size = LogicalToDeviceUnits(new Size(440, 168));
+            using var g = CreateGraphics();
+            var size = new Size((int)(440 * g.DpiX / 96), (int)(168 * g.DpiY / 96));
             Bounds = new Rectangle(work.Right - size.Width - 24,
                                    work.Bottom - size.Height - 24, size.Width, size.Height);
             TopMost = true;
@@ -576,7 +580,7 @@ public class MainForm : Form
         {
             var q = "track_name=" + Uri.EscapeDataString(title) +
                     "&artist_name=" + Uri.EscapeDataString(artist);
-            var exact = "https://lrclib.net/api/get?" + q + "&album_name=" + Uri.EscapeDataString(album) +
+            var exact = Lrclib + "/api/get?" + q + "&album_name=" + Uri.EscapeDataString(album) +
                         (duration > 0 ? $"&duration={Math.Round(duration)}" : "");
             // The exact lookup is tried first. When it has no lyrics, search is used, preferring
             // synced results and then the nearest duration.
@@ -585,7 +589,7 @@ public class MainForm : Form
                 hit = JsonNode.Parse(await response.Content.ReadAsStringAsync()) as JsonObject;
             if (hit?["syncedLyrics"] == null && hit?["plainLyrics"] == null)
             {
-                response = await Http.GetAsync("https://lrclib.net/api/search?" + q);
+                response = await Http.GetAsync(Lrclib + "/api/search?" + q);
                 if (response.IsSuccessStatusCode &&
                     JsonNode.Parse(await response.Content.ReadAsStringAsync()) is JsonArray arr && arr.Count > 0)
                     hit = arr.OfType<JsonObject>().OrderBy(o => o["syncedLyrics"] == null ? 1 : 0)

@@ -25,13 +25,13 @@ static class SpotifyCallback
 
         try
         {
-            Process.Start(new ProcessStartInfo(authorizeUrl) { UseShellExecute = true });
+            NativeMethods.OpenUrl(authorizeUrl);
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             while (true)
             {
                 // The ten-minute token bounds every accept and read, so an abandoned sign-in ends
                 // as a timeout.
-                using var client = await listener.AcceptTcpClientAsync(cts.Token);
+                using var client = await listener.AcceptTcpClientAsync().WaitAsync(cts.Token);
                 using var stream = client.GetStream();
                 var buffer = new byte[8192];
                 var n = await stream.ReadAsync(buffer, cts.Token);
