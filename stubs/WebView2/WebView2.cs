@@ -9,7 +9,7 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 public class WebView2 : Control
 {
-    public CoreWebView2? CoreWebView2 { get; private set; }
+    public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
     public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
 
