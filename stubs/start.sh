@@ -9,5 +9,7 @@ cp "$root/stubs/update.json" "$out/update.json"
 python3 "$root/stubs/site.py" 8711 2>/dev/null &
 trap 'kill $! 2>/dev/null' EXIT
 export PATH=$root/stubs/bin:$PATH BROWSER=$root/stubs/bin/browser ONSLAUGHT_MUSIC_LRCLIB=http://127.0.0.1:8711
+# With no desktop files to read, xdg-open turns to $BROWSER even where a browser is installed.
+export XDG_DATA_DIRS=$root/stubs
 cd "$out"
 if [ -n "${DISPLAY:-}" ]; then mono OnslaughtMusic.exe; else xvfb-run -a mono OnslaughtMusic.exe; fi
