@@ -14,7 +14,7 @@ public class Library
     private record Saved(List<string> Folders, List<Track> Tracks);
 
     private readonly string file;
-    private readonly object scanning = new();
+    private readonly object scanning = new(), saving = new();
     private List<string> folders = [];
     private List<Track> tracks = [];
     private Dictionary<string, Track> byId = [];
@@ -129,6 +129,9 @@ public class Library
         tracks = list;
     }
 
-    private void Save() =>
-        Json.WriteAtomic(file, JsonSerializer.Serialize(new Saved(folders, tracks), Json.Options));
+    // A scan saves from its pool thread while folder changes save from the UI thread.
+    private void Save()
+    {
+        lock (saving) Json.WriteAtomic(file, JsonSerializer.Serialize(new Saved(folders, tracks), Json.Options));
+    }
 }
