@@ -541,8 +541,8 @@ public class MainForm : Form
             var work = Screen.FromControl(this).WorkingArea;
             // The 440x168 size is scaled to the monitor's DPI and set 24 px in from the
             // bottom-right of the working area.
-            using var g = CreateGraphics();
-            var size = new Size((int)(440 * g.DpiX / 96), (int)(168 * g.DpiY / 96));
+            var scale = NativeMethods.Dpi(this) / 96f;
+            var size = new Size((int)(440 * scale), (int)(168 * scale));
             Bounds = new Rectangle(work.Right - size.Width - 24,
                                    work.Bottom - size.Height - 24, size.Width, size.Height);
             TopMost = true;

@@ -12,6 +12,8 @@ static class NativeMethods
     private static extern bool ShowWindow(IntPtr handle, int command);
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(IntPtr handle);
+    [DllImport("user32.dll")]
+    private static extern int GetDpiForWindow(IntPtr handle);
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
 
@@ -34,6 +36,14 @@ static class NativeMethods
         int dark = 1, caption = color.R | color.G << 8 | color.B << 16;
         DwmSetWindowAttribute(handle, 20, ref dark, sizeof(int)); // DWMWA_USE_IMMERSIVE_DARK_MODE
         DwmSetWindowAttribute(handle, 35, ref caption, sizeof(int)); // DWMWA_CAPTION_COLOR
+    }
+
+    /// The DPI of the window's monitor on Windows; elsewhere the screen's.
+    public static float Dpi(Control window)
+    {
+        if (OnWindows) return GetDpiForWindow(window.Handle);
+        using var graphics = window.CreateGraphics();
+        return graphics.DpiX;
     }
 
     /// Opens a URL in the system browser: the shell on Windows, xdg-open (and so $BROWSER) elsewhere.
