@@ -111,9 +111,14 @@ public class Account
             return null;
         }
         string text = await res.Content.ReadAsStringAsync();
-        // The server's "error" text is preferred; the status code is only the fallback message.
+        // The server's "error" text is preferred; the status code is the fallback message, also for
+        // a body that is not JSON (an HTML error page or nothing).
         if (!res.IsSuccessStatusCode)
-            throw new InvalidOperationException(JsonNode.Parse(text)?["error"]?.ToString() ?? $"music-site.example answered {(int)res.StatusCode}");
+        {
+            string? error = null;
+            try { error = JsonNode.Parse(text)?["error"]?.ToString(); } catch (JsonException) { }
+            throw new InvalidOperationException(error ?? $"music-site.example answered {(int)res.StatusCode}");
+        }
         return JsonNode.Parse(text);
     }
 
@@ -171,7 +176,10 @@ public class Account
 
         using HttpResponseMessage res = await http.SendAsync(
             Request(HttpMethod.Post, "/api/app-token", new JsonObject { ["code"] = code }));
-        JsonNode? result = JsonNode.Parse(await res.Content.ReadAsStringAsync());
+        JsonNode? result = null;
+        // A failure's body may not be JSON; then "Sign-in failed." is the message.
+        try { result = JsonNode.Parse(await res.Content.ReadAsStringAsync()); }
+        catch (JsonException) when (!res.IsSuccessStatusCode) { }
         if (!res.IsSuccessStatusCode)
             throw new InvalidOperationException(result?["error"]?.ToString() ?? "Sign-in failed.");
         token = result?["token"]?.ToString();
