@@ -114,12 +114,15 @@ public class Account
         // The server's "error" text is preferred; the status code is the fallback message, also for
         // a body that is not JSON (an HTML error page or nothing).
         if (!res.IsSuccessStatusCode)
-        {
-            string? error = null;
-            try { error = JsonNode.Parse(text)?["error"]?.ToString(); } catch (JsonException) { }
-            throw new InvalidOperationException(error ?? $"music-site.example answered {(int)res.StatusCode}");
-        }
+            throw new InvalidOperationException(ErrorText(text) ?? $"music-site.example answered {(int)res.StatusCode}");
         return JsonNode.Parse(text);
+    }
+
+    /// The "error" text of a failed call's body, or null when it has none or is not JSON.
+    private static string? ErrorText(string text)
+    {
+        try { return JsonNode.Parse(text)?["error"]?.ToString(); }
+        catch (JsonException) { return null; }
     }
 
     /// Re-read the user record (e.g. to pick up a grown storage quota).
@@ -176,12 +179,10 @@ public class Account
 
         using HttpResponseMessage res = await http.SendAsync(
             Request(HttpMethod.Post, "/api/app-token", new JsonObject { ["code"] = code }));
-        JsonNode? result = null;
-        // A failure's body may not be JSON; then "Sign-in failed." is the message.
-        try { result = JsonNode.Parse(await res.Content.ReadAsStringAsync()); }
-        catch (JsonException) when (!res.IsSuccessStatusCode) { }
+        string text = await res.Content.ReadAsStringAsync();
         if (!res.IsSuccessStatusCode)
-            throw new InvalidOperationException(result?["error"]?.ToString() ?? "Sign-in failed.");
+            throw new InvalidOperationException(ErrorText(text) ?? "Sign-in failed.");
+        JsonNode? result = JsonNode.Parse(text);
         token = result?["token"]?.ToString();
         User = result?["user"]?.DeepClone() as JsonObject;
         Persist();
