@@ -95,7 +95,7 @@ public class MainForm : Form
         var switches = "--autoplay-policy=no-user-gesture-required";
         var debug = Environment.GetEnvironmentVariable("ONSLAUGHT_MUSIC_DEBUG_PORT");
         // The debug port is only added when the variable parses as an integer.
-        if (debug != null && debug.Length > 0 && int.TryParse(debug, out int port))
+        if (debug != null && debug.Length > 0 && int.TryParse(debug, out _))
             switches += " --remote-debugging-port=" + debug;
         var options = new CoreWebView2EnvironmentOptions(switches);
         var env = await CoreWebView2Environment.CreateAsync(
@@ -111,7 +111,7 @@ public class MainForm : Form
         // Every request to the app origin, including scripts, media and covers, is answered by
         // OnResource, not fetched from the network.
         core.AddWebResourceRequestedFilter(
-            "https://app.local/*", CoreWebView2WebResourceContext.All);
+            Origin + "/*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += OnResource;
         core.WebMessageReceived += OnMessage;
         // Pop-ups never open inside the app; they go to the default browser, and only for https
@@ -231,7 +231,7 @@ public class MainForm : Form
             $"\r\nContent-Range: bytes {start}-{end}/{length}\r\nAccept-Ranges: bytes");
     }
 
-    private static string Mime(string file) => (Path.GetExtension(file).ToLowerInvariant()) switch
+    private static string Mime(string file) => Path.GetExtension(file).ToLowerInvariant() switch
     {
         ".html" => "text/html; charset=utf-8",
         ".js" => "text/javascript; charset=utf-8",
