@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
@@ -169,7 +168,7 @@ public class Account
         string page = ok
             ? "<h1>You're signed in</h1><p>Go back to Onslaught Music. You can close this tab.</p>"
             : "<h1>Sign-in didn't finish</h1><p>Go back to Onslaught Music and try again.</p>";
-        byte[] bytes = UTF8Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><title>Onslaught Music</title><body style=\"font:16px system-ui;background:#0a0a0e;color:#f4f3f7;display:grid;place-items:center;height:100vh;margin:0;text-align:center\"><div>" + page + "</div><script>setTimeout(()=>window.close(),1500)</script>");
+        byte[] bytes = Encoding.UTF8.GetBytes("<!doctype html><meta charset=utf-8><title>Onslaught Music</title><body style=\"font:16px system-ui;background:#0a0a0e;color:#f4f3f7;display:grid;place-items:center;height:100vh;margin:0;text-align:center\"><div>" + page + "</div><script>setTimeout(()=>window.close(),1500)</script>");
         ctx.Response.ContentType = "text/html; charset=utf-8";
         await ctx.Response.OutputStream.WriteAsync(bytes);
         // The browser gets its page before the token exchange, so a later failure still leaves it
