@@ -67,7 +67,7 @@ public class Updater
     {
         // CheckAsync must have found an update first.
         if (manager is null || pending is null) throw new InvalidOperationException("No update is ready.");
-        await manager.DownloadUpdatesAsync(pending, p => progress(p));
+        await manager.DownloadUpdatesAsync(pending, progress);
         // Applying restarts the application, so nothing after this call should be relied on.
         manager.ApplyUpdatesAndRestart(pending.TargetFullRelease);
     }
